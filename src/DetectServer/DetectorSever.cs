@@ -222,7 +222,7 @@ namespace SwitchWindowsService.DetectServer
                                 CommonMethod.ExitProcess(MarsProcess);
                             }
                             SystemLogCtrl.Debug("启动Win Mars服务进程!");
-                            CommonMethod.StartMarsServer(WinMarsProcs);
+                            CommonMethod.StartMarsServer(WinMarsProcs, MarsProtol.Win);
                         }
                     }
                     //3.有TCP匹配关系，无Win匹配关系
@@ -245,7 +245,7 @@ namespace SwitchWindowsService.DetectServer
                                 CommonMethod.ExitProcess(MarsProcess);
                             }
                             SystemLogCtrl.Debug("启动TCP Mars服务进程!"); 
-                            CommonMethod.StartMarsServer(TcpMarsProcs);
+                            CommonMethod.StartMarsServer(TcpMarsProcs, MarsProtol.TCP);
                         }
                     }
                     //4.有Win匹配和TCP匹配
