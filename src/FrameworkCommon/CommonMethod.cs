@@ -108,7 +108,7 @@ namespace FrameworkCommon
         public static void StartMarsServer(List<Process> procs, MarsProtol protol)
         {
             File.WriteAllText(ConstValue.MARSPROTOL, protol.ToString());
-            var arguments = string.Join(" ", new[] { protol.ToString() }.Concat(procs.Select(p => p.Id.ToString())));
+            var arguments = string.Join(" ", procs.Select(p => p.Id.ToString()).Prepend(protol.ToString()));
             Interop.CreateProcess(ConstValue.MARSSERVER, ConstValue.RUNDIR, arguments);
         }
 
