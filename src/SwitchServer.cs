@@ -40,9 +40,9 @@ namespace SwitchWindowsService
             }
             catch (Exception ex)
             {
-                // Any failure is only logged; the service still reports as started, so check the
-                // log when the endpoint or detector is silent.
+                // A failure is logged and rethrown, so the service reports that it did not start.
                 SystemLogCtrl.Error(ex.Message, ex.StackTrace);
+                throw;
             }
         }
 
@@ -54,8 +54,8 @@ namespace SwitchWindowsService
         {
             try
             {
-                // The ServiceHost opened in OnStart is not closed here.
                 DetectorManager.Stop();
+                serviceHost?.Close();
             }
             catch (Exception ex)
             {

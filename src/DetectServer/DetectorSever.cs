@@ -28,8 +28,8 @@ namespace SwitchWindowsService.DetectServer
         private MarsProtol CurMarsProtol { get; set; } = MarsProtol.Win;
         private bool TimerState { get; set; } = false;
         /// <summary>
-        /// Matched with IndexOf against this single string, so any process name found inside it
-        /// counts as a helper server process, including a substring such as "Mars".
+        /// Comma-separated names of the helper server; a process counts as one only when its name
+        /// equals one of them.
         /// </summary>
         private static readonly string MarsProcessName = "MarsServerProvider,MarsServicePro";
         /// <summary>
@@ -275,23 +275,32 @@ namespace SwitchWindowsService.DetectServer
                         //开始进行进程服务切换选择
                         autoLocker.Reset();
                         // Launches the chooser, which is expected to write "true" to the result
-                        // file when the user is done.
-                        Interop.CreateProcess(ConstValue.CHOOSEFORM,ConstValue.RUNDIR);
+                        // file when the user is done; null when it could not be started.
+                        var chooser = Interop.CreateProcess(ConstValue.CHOOSEFORM,ConstValue.RUNDIR);
                         //等待用户选择
                         while (true)
                         {
                             SystemLogCtrl.Debug("等待用户选择，进程等待！");
+                            // Read before the result file, so an answer written just before the
+                            // chooser ends is still seen.
+                            var chooserEnded = chooser == null || chooser.HasExited;
                             if (File.Exists(ConstValue.RESULT))
                             {   
                                 var result= File.ReadAllText(ConstValue.RESULT);
                                 // Any content other than a parsable true, including false, keeps
-                                // the loop waiting.
+                                // the loop waiting while the chooser runs.
                                 if (bool.TryParse(result, out bool flag) && flag)
                                 {
                                     SystemLogCtrl.Debug("用户选择完成，结束等待！");
                                     autoLocker.Set();
                                     break;
                                 }
+                            }
+                            if (chooserEnded)
+                            {
+                                SystemLogCtrl.Warn("选择程序已退出，未完成选择，结束等待！");
+                                autoLocker.Set();
+                                break;
                             }
                             // Waits about one second between checks of the result file.
                             CommonMethod.Delay(1000, 20);
@@ -355,7 +364,7 @@ namespace SwitchWindowsService.DetectServer
                 foreach (var process in Processes)
                 {
                     //服务进程则提取当前进程版本
-                    if (MarsProcessName.IndexOf(process.ProcessName) >= 0)
+                    if (MarsProcessName.Split(',').Contains(process.ProcessName))
                     {
                         MarsProcess = process;
                         IsMarsServerExists = true;

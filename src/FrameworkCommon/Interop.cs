@@ -9,23 +9,22 @@ namespace FrameworkCommon
     public static class Interop
     {
         /// <summary>
-        /// 在指定目录下启动程序（可带参数），失败时记录日志并返回false
+        /// 在指定目录下启动程序（可带参数），返回其进程，失败时记录日志并返回null
         /// </summary>
-        public static bool CreateProcess(string fileName, string workingDirectory, string arguments = "")
+        public static Process CreateProcess(string fileName, string workingDirectory, string arguments = "")
         {
             try
             {
-                Process.Start(new ProcessStartInfo(fileName, arguments)
+                return Process.Start(new ProcessStartInfo(fileName, arguments)
                 {
                     WorkingDirectory = workingDirectory,
                     UseShellExecute = false
                 });
-                return true;
             }
             catch (Exception ex)
             {
                 SystemLogCtrl.Error(ex.Message, ex.StackTrace);
-                return false;
+                return null;
             }
         }
     }

@@ -64,6 +64,15 @@ namespace SwitchWindowsService.Tests
         }
 
         [Fact]
+        public void ProcessNamedWithPartOfTheHelperNameIsNoHelperServer()
+        {
+            StartCopyOfSleep("ServerProvider");
+            StartClientNamedInConfig();
+            StartDetector();
+            Assert.True(Wait.Until(() => NewMarsIds().Any(), 10));
+        }
+
+        [Fact]
         public void PassWithoutConfigStartsNothing()
         {
             var logDir = ConstValue.RUNDIR + "Log";
@@ -86,14 +95,19 @@ namespace SwitchWindowsService.Tests
         private void StartClientNamedInConfig()
         {
             var name = "client" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            var path = Path.Combine(Path.GetTempPath(), name);
-            File.Copy("/bin/sleep", path, true);
-            Process.Start("chmod", "+x " + path).WaitForExit();
-            clients.Add(Process.Start(path, "60"));
+            StartCopyOfSleep(name);
             CommonMethod.Serializator(new List<ProcDetectConfig>
             {
                 new ProcDetectConfig { ProcessName = name, Version = "1.0", DetectStyle = DetectStyle.Accurate, MarsProtol = MarsProtol.TCP }
             }, ConstValue.CONFIG);
+        }
+
+        private void StartCopyOfSleep(string name)
+        {
+            var path = Path.Combine(Path.GetTempPath(), name);
+            File.Copy("/bin/sleep", path, true);
+            Process.Start("chmod", "+x " + path).WaitForExit();
+            clients.Add(Process.Start(path, "60"));
         }
 
         private static IEnumerable<int> MarsIds()

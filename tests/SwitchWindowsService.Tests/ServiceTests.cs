@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using FrameworkCommon;
 using Xunit;
@@ -19,14 +20,8 @@ namespace SwitchWindowsService.Tests
         [Fact]
         public void WebEndpointQueriesStopsAndStartsTheDetectorUntilSigterm()
         {
-            var dir = Path.Combine(Path.GetTempPath(), "SwitchWindowsService-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            foreach (var file in new[] { "SwitchWindowsService.exe", "SwitchWindowsService.exe.config" })
-            {
-                File.Copy(ConstValue.RUNDIR + file, Path.Combine(dir, file));
-            }
+            var dir = StartService();
             var lockFile = Path.Combine(dir, "service.lock");
-            Process.Start("mono-service", $"-l:{lockFile} -d:{dir} {dir}/SwitchWindowsService.exe").WaitForExit();
             Assert.True(Wait.Until(() => Call("IsServerRunning") != null, 30), "the endpoint never answered");
             var pid = int.Parse(File.ReadAllText(lockFile).Trim());
             try
@@ -44,6 +39,47 @@ namespace SwitchWindowsService.Tests
             Assert.True(Wait.Until(() => !IsAlive(pid), 20), "the service did not end on SIGTERM");
             Assert.Contains("停止定时器!", File.ReadAllText(Directory.GetFiles(Path.Combine(dir, "Log"))[0]));
             Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void ServiceEndsWhenItsPortIsTaken()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 8733);
+            listener.Start();
+            try
+            {
+                var dir = StartService();
+                var log = Path.Combine(dir, "Log");
+                Assert.True(Wait.Until(() => Directory.Exists(log) && File.ReadAllText(Directory.GetFiles(log)[0]).Contains("[ERROR]"), 30));
+                Assert.True(Wait.Until(() => !IsRunningIn(dir), 10), "the service runs without its endpoint");
+                Directory.Delete(dir, true);
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        /// <summary>
+        /// Copies the built service to a new folder and starts it there with mono-service.
+        /// </summary>
+        private static string StartService()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "SwitchWindowsService-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            foreach (var file in new[] { "SwitchWindowsService.exe", "SwitchWindowsService.exe.config" })
+            {
+                File.Copy(ConstValue.RUNDIR + file, Path.Combine(dir, file));
+            }
+            Process.Start("mono-service", $"-l:{Path.Combine(dir, "service.lock")} -d:{dir} {dir}/SwitchWindowsService.exe").WaitForExit();
+            return dir;
+        }
+
+        private static bool IsRunningIn(string dir)
+        {
+            var pgrep = Process.Start("pgrep", "-f " + dir);
+            pgrep.WaitForExit();
+            return pgrep.ExitCode == 0;
         }
 
         /// <summary>
