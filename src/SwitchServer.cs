@@ -35,7 +35,7 @@ namespace SwitchWindowsService
                 serviceHost = new ServiceHost(typeof(RestService));
                 serviceHost.Open();
                 // Register runs Init, so the timer exists but stays stopped until Start below.
-                DetectorManager.Register(new DetectorSever());
+                DetectorManager.Register(new DetectorServer());
                 DetectorManager.Start();
             }
             catch (Exception ex)

@@ -85,7 +85,7 @@ namespace SwitchWindowsService.Tests
 
         private static void StartDetector()
         {
-            DetectorManager.Register(new DetectorSever());
+            DetectorManager.Register(new DetectorServer());
             Assert.True(DetectorManager.Start());
         }
 

@@ -11,7 +11,7 @@ namespace SwitchWindowsService.DetectServer
     /// <summary>
     /// 探测服务
     /// </summary>
-    class DetectorSever : IDetectorServer
+    class DetectorServer : IDetectorServer
     {
         /// <summary>
         /// Fires Run on a thread-pool thread; period values of -1 keep it stopped.
