@@ -262,13 +262,13 @@ namespace SwitchWindowsService.DetectServer
                             Protol = "Win",
                             Version = CommonMethod.GetProcessVersion(wp),
                         });
-                        var TProcessStructs = TcpMarsProcs.Select(wp => new ProcessStruct
+                        var TProcessStructs = TcpMarsProcs.Select(tp => new ProcessStruct
                         {
-                            ProcessID = wp.Id,
-                            ProcessName = wp.MainModule.ModuleName,
-                            ProcessPath = wp.MainModule.FileName,
+                            ProcessID = tp.Id,
+                            ProcessName = tp.MainModule.ModuleName,
+                            ProcessPath = tp.MainModule.FileName,
                             Protol = "TCP",
-                            Version = CommonMethod.GetProcessVersion(wp),
+                            Version = CommonMethod.GetProcessVersion(tp),
                         });
                         CommonMethod.Serializator(WProcessStructs.ToList(), ConstValue.WINPROC);
                         CommonMethod.Serializator(TProcessStructs.ToList(), ConstValue.TCPPROC);
@@ -360,8 +360,8 @@ namespace SwitchWindowsService.DetectServer
         {
             try
             {
-                var Processes = System.Diagnostics.Process.GetProcesses();
-                foreach (var process in Processes)
+                var processes = Process.GetProcesses();
+                foreach (var process in processes)
                 {
                     //服务进程则提取当前进程版本
                     if (MarsProcessName.Split(',').Contains(process.ProcessName))
@@ -375,8 +375,8 @@ namespace SwitchWindowsService.DetectServer
                     }
                     else
                     {
-                        var Process = configs.FirstOrDefault(r => r.ProcessName == process.ProcessName);
-                        if (Process != null)
+                        var config = configs.FirstOrDefault(r => r.ProcessName == process.ProcessName);
+                        if (config != null)
                         {
                             var version = CommonMethod.GetProcessVersion(process);
                             // A process whose version cannot be read always counts as
@@ -389,14 +389,14 @@ namespace SwitchWindowsService.DetectServer
                             else
                             {
                                 //版本号匹配
-                                if (Process.DetectStyle == DetectStyle.Accurate)
+                                if (config.DetectStyle == DetectStyle.Accurate)
                                 {
                                     // Only the detected version is upper-cased, so configured
                                     // versions must be written in upper case to match.
-                                    if (version.ToUpper() == Process.Version)
+                                    if (version.ToUpper() == config.Version)
                                     {
                                         //按照当前进程设定好的服务进程，来控制
-                                        if (Process.MarsProtol == MarsProtol.TCP)
+                                        if (config.MarsProtol == MarsProtol.TCP)
                                         {
                                             SystemLogCtrl.Debug("TcpMarsProcs.Add(" + process.ProcessName + ")");
                                             TcpMarsProcs.Add(process);
@@ -416,12 +416,12 @@ namespace SwitchWindowsService.DetectServer
                                     }
                                 }
                                 //大于匹配
-                                else if (Process.DetectStyle == DetectStyle.LargerThan)
+                                else if (config.DetectStyle == DetectStyle.LargerThan)
                                 {
                                     // Versions above the configured one go to TCP and all others
                                     // to window-message; entries with any other detect style are
                                     // never added to a list.
-                                    if (CommonMethod.IsLargeThan(version,Process.Version))
+                                    if (CommonMethod.IsLargeThan(version,config.Version))
                                     {
                                         SystemLogCtrl.Debug("TcpMarsProcs.Add(" + process.ProcessName + ")");
                                         TcpMarsProcs.Add(process);
