@@ -14,7 +14,7 @@ namespace SwitchWindowsService.DetectServer
     class DetectorServer : IDetectorServer
     {
         /// <summary>
-        /// Fires Run on a thread-pool thread; period values of -1 keep it stopped.
+        /// Fires Run on a thread-pool thread; periods of Timeout.Infinite keep it stopped.
         /// </summary>
         private Timer timer;
 
@@ -52,7 +52,7 @@ namespace SwitchWindowsService.DetectServer
                     timer = null;
                 }
                 //初始化后停止计时器
-                timer = new Timer(Run, null, -1, -1);
+                timer = new Timer(Run, null, Timeout.Infinite, Timeout.Infinite);
                 TimerState = false;
                 return true;
             }
@@ -124,7 +124,7 @@ namespace SwitchWindowsService.DetectServer
                 if (timer != null)
                 {
                     // Halts further callbacks but keeps the timer, so Continue can resume it.
-                    timer.Change(-1, -1);
+                    timer.Change(Timeout.Infinite, Timeout.Infinite);
                     TimerState = true;
                 }
                 return true;
@@ -148,7 +148,7 @@ namespace SwitchWindowsService.DetectServer
                 {
                     // Stops callbacks first, then disposes; a pass already running still completes
                     // and calls Continue, which then finds no timer.
-                    timer.Change(-1, -1);
+                    timer.Change(Timeout.Infinite, Timeout.Infinite);
                     TimerState = false;
                     timer.Dispose();
                     timer = null;
